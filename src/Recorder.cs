@@ -93,16 +93,19 @@ namespace MyanBoardVoice
         {
             int size = Marshal.SizeOf(typeof(WaveHeader));
             bool signalled = false;
+            int next = 0;
             while (running)
             {
-                // Polls every header after each wake, since one signal may cover several finished
-                // buffers.
+                // Polls the headers after each wake, since one signal may cover several finished
+                // buffers, and takes them in the order they were queued, stopping at the first one
+                // still being filled.
                 ready.WaitOne(200);
-                foreach (IntPtr p in headers)
+                for (; ; next = (next + 1) % Buffers)
                 {
+                    IntPtr p = headers[next];
                     if (!running) break;
                     var h = (WaveHeader)Marshal.PtrToStructure(p, typeof(WaveHeader));
-                    if ((h.dwFlags & WHDR_DONE) == 0) continue;
+                    if ((h.dwFlags & WHDR_DONE) == 0) break;
                     int n = h.dwBytesRecorded / 2;
                     if (n > 0)
                     {
