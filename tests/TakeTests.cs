@@ -1,11 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -73,8 +73,7 @@ namespace MyanBoardVoice.Tests
 
     public sealed class ByName : ITestCaseOrderer
     {
-        public System.Collections.Generic.IEnumerable<T> OrderTestCases<T>(System.Collections.Generic.IEnumerable<T> cases) where T : ITestCase =>
-            cases.OrderBy(c => c.TestMethod.Method.Name);
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> cases) where T : ITestCase => cases.OrderBy(c => c.TestMethod.Method.Name);
     }
 
     [TestCaseOrderer("MyanBoardVoice.Tests.ByName", "MyanBoardVoice.Tests")]
