@@ -27,7 +27,7 @@ typedef struct
 
 typedef struct
 {
-    int16_t *samples;
+    unsigned char *wav, *samples;
     size_t count, played;
     WAVEHDR *queue[QUEUE];
     int queued, running;
@@ -58,10 +58,9 @@ int waveInOpen(Device **h, int device, void *format, void *callback, void *insta
     for (long i = 12; i + 8 <= size; i += 8 + *(int32_t *)(wav + i + 4))
         if (memcmp(wav + i, "data", 4) == 0) { at = i + 8; break; }
     Device *d = calloc(1, sizeof(Device));
+    d->wav = wav;
+    d->samples = wav + at;
     d->count = size > at ? (size - at) / 2 : 0;
-    d->samples = malloc(d->count * 2 + 1);
-    memcpy(d->samples, wav + at, d->count * 2);
-    free(wav);
     pthread_mutex_init(&d->lock, NULL);
     *h = d;
     return 0;
@@ -93,7 +92,7 @@ static void finish_first(Device *d, int fill)
     if (fill)
     {
         size_t n = h->dwBufferLength / 2, left = d->played < d->count ? d->count - d->played : 0, take = n < left ? n : left;
-        memcpy(h->lpData, d->samples + d->played, take * 2);
+        memcpy(h->lpData, d->samples + d->played * 2, take * 2);
         memset(h->lpData + take * 2, 0, (n - take) * 2);
         d->played += n;
         h->dwBytesRecorded = (int32_t)(n * 2);
@@ -144,7 +143,7 @@ int waveInReset(Device *d)
 int waveInClose(Device *d)
 {
     pthread_mutex_destroy(&d->lock);
-    free(d->samples);
+    free(d->wav);
     free(d);
     return 0;
 }
