@@ -35,7 +35,7 @@ namespace MyanBoardVoice
             meter = new Panel { Location = new Point(10, 32), Size = new Size(360, 6), BackColor = Color.Gainsboro };
             bar = new Panel { Location = Point.Empty, Size = new Size(0, 6), BackColor = Color.SeaGreen };
             meter.Controls.Add(bar);
-            text = new Label { Location = new Point(10, 44), Size = new Size(280, 68), Font = new Font("Myanmar Text", 11f) };
+            text = new Label { Location = new Point(10, 44), Size = new Size(280, 68), Font = new Font("Myanmar Text", 11f), UseMnemonic = false };
             done = new Button { Text = "Done", Location = new Point(296, 82), Size = new Size(74, 30) };
             done.Click += (s, e) => DoneClicked?.Invoke();
             Controls.AddRange(new Control[] { status, close, meter, text, done });
