@@ -20,6 +20,8 @@ namespace MyanBoardVoice
         private static bool previewBusy;
         private static int previewedUpTo;
         private static bool listening;
+        /// <summary>Counts Cancel calls on the UI thread, so a take cancelled while being written types nothing.</summary>
+        private static int cancels;
         private static DateTime lastUse = DateTime.Now;
         private static readonly TimeSpan IdleExit = TimeSpan.FromMinutes(30);
         private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
@@ -159,11 +161,13 @@ namespace MyanBoardVoice
                 // Captured when the job runs, so a preview from an earlier take or a cancelled
                 // take is not shown.
                 int mine = take;
-                string text = TextSoFar(audio);
+                // A failed transcription still clears previewBusy below, so previews go on.
+                string text;
+                try { text = TextSoFar(audio); } catch { text = null; }
                 form.BeginInvoke(new Action(() =>
                 {
                     previewBusy = false;
-                    if (listening && mine == take) form.LiveText = text;
+                    if (text != null && listening && mine == take) form.LiveText = text;
                 }));
             });
         }
@@ -202,17 +206,20 @@ namespace MyanBoardVoice
             var audio = recorder.Snapshot();
             recorder.Stop();
             form.ShowWriting();
+            int mine = cancels;
             work.Add(() =>
             {
-                string text = TextSoFar(audio);
-                string error = asr == null ? asrError : null;
-                form.BeginInvoke(new Action(() => Deliver(text, error)));
+                string text = "", error;
+                try { text = TextSoFar(audio); error = asr == null ? asrError : null; }
+                catch (Exception ex) { error = ex.Message; }
+                form.BeginInvoke(new Action(() => { if (mine == cancels) Deliver(text, error); }));
             });
         }
 
         private static void Cancel()
         {
             listening = false;
+            cancels++;
             listeningEvent.Reset();
             previewTimer.Stop();
             recorder.Stop();

@@ -71,7 +71,7 @@ namespace MyanBoardVoice
             };
             // The driver signals ready whenever a buffer fills; Loop also wakes every 200 ms.
             int result = waveInOpen(out wave, WAVE_MAPPER, ref format, ready.SafeWaitHandle.DangerousGetHandle(), IntPtr.Zero, CALLBACK_EVENT);
-            if (result != 0) throw new InvalidOperationException("waveInOpen failed: " + result);
+            if (result != 0) { ready.Dispose(); throw new InvalidOperationException("waveInOpen failed: " + result); }
             headers = new IntPtr[Buffers];
             int size = Marshal.SizeOf(typeof(WaveHeader));
             for (int i = 0; i < Buffers; i++)
@@ -134,8 +134,8 @@ namespace MyanBoardVoice
                         if (full && !signalled) { signalled = true; OnFull?.Invoke(); }
                     }
                     // Hands the buffer back to the driver unless stopping, so the ring keeps
-                    // going.
-                    if (running) waveInAddBuffer(wave, p, size);
+                    // going; Stop clears running under the same lock, so none goes back after its reset.
+                    lock (gate) if (running) waveInAddBuffer(wave, p, size);
                 }
             }
         }
@@ -148,7 +148,7 @@ namespace MyanBoardVoice
         public void Stop()
         {
             if (wave == IntPtr.Zero) return;
-            running = false;
+            lock (gate) running = false;
             waveInStop(wave);
             // Reset returns all queued buffers, so unpreparing and freeing them afterwards is
             // allowed.

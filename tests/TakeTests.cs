@@ -131,6 +131,10 @@ namespace MyanBoardVoice.Tests
             program.Signal("Cancel");
             RunningProgram.Wait(() => !program.OnPanel(f => f.Visible));
             Assert.False(program.Listening);
+            // × while the finished take is still being written drops it as well.
+            program.Signal("Toggle");
+            RunningProgram.Wait(() => program.OnPanel(f => f.LiveText) == "မြန် မာ");
+            program.OnPanel(f => { VoiceFormTests.ButtonOf(f, "Done").PerformClick(); VoiceFormTests.ButtonOf(f, "×").PerformClick(); return 0; });
             Thread.Sleep(1000);
             Assert.Equal("", program.TypedText);
 
