@@ -133,6 +133,7 @@ namespace MyanBoardVoice.Tests
             Assert.False(program.Listening);
             // × while the finished take is still being written drops it as well.
             program.Signal("Toggle");
+            RunningProgram.Wait(() => program.Listening);
             RunningProgram.Wait(() => program.OnPanel(f => f.LiveText) == "မြန် မာ");
             program.OnPanel(f => { VoiceFormTests.ButtonOf(f, "Done").PerformClick(); VoiceFormTests.ButtonOf(f, "×").PerformClick(); return 0; });
             Thread.Sleep(1000);
