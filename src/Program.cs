@@ -239,13 +239,13 @@ namespace MyanBoardVoice
 
         private static void TypeText(string text)
         {
-            // Each character becomes a Unicode key down (flags 4) and key up (flags 6 = 4|2),
-            // typed into whatever window has focus.
+            // Each character becomes a Unicode key down and key up, typed into whatever window has
+            // focus.
             var inputs = new INPUT[text.Length * 2];
             for (int i = 0; i < text.Length; i++)
             {
-                inputs[2 * i].type = 1; inputs[2 * i].u.ki.wScan = text[i]; inputs[2 * i].u.ki.dwFlags = 4;
-                inputs[2 * i + 1].type = 1; inputs[2 * i + 1].u.ki.wScan = text[i]; inputs[2 * i + 1].u.ki.dwFlags = 6;
+                inputs[2 * i].type = INPUT_KEYBOARD; inputs[2 * i].u.ki.wScan = text[i]; inputs[2 * i].u.ki.dwFlags = KEYEVENTF_UNICODE;
+                inputs[2 * i + 1].type = INPUT_KEYBOARD; inputs[2 * i + 1].u.ki.wScan = text[i]; inputs[2 * i + 1].u.ki.dwFlags = KEYEVENTF_UNICODE | KEYEVENTF_KEYUP;
             }
             SendInput((uint)inputs.Length, inputs, Marshal.SizeOf(typeof(INPUT)));
         }
