@@ -81,11 +81,11 @@ namespace MyanBoardVoice
         }
 
         /// <summary>
-        /// Returns a scaled copy of a[start..start+count) whose 98th-percentile 20 ms peak lands
-        /// near TargetPeak. Example: with that level at 0.03 the gain is 5; the gain is held to
-        /// 0.5..30, left at 1 for near-silence below 0.001, and output is clipped to -1..1.
+        /// Returns a scaled copy of samples[start..start+count) whose 98th-percentile 20 ms peak
+        /// lands near TargetPeak. Example: with that level at 0.03 the gain is 5; the gain is held
+        /// to 0.5..30, left at 1 for near-silence below 0.001, and output is clipped to -1..1.
         /// </summary>
-        private static float[] Louder(float[] a, int start, int count)
+        private static float[] Louder(float[] samples, int start, int count)
         {
             const int frame = 320;
             var levels = new List<float>(count / frame + 1);
@@ -93,7 +93,7 @@ namespace MyanBoardVoice
             {
                 float peak = 0f;
                 for (int i = offset, end = Math.Min(offset + frame, count); i < end; i++)
-                    peak = Math.Max(peak, Math.Abs(a[start + i]));
+                    peak = Math.Max(peak, Math.Abs(samples[start + i]));
                 levels.Add(peak);
             }
             levels.Sort();
@@ -101,12 +101,12 @@ namespace MyanBoardVoice
             float level = levels[Math.Min(levels.Count - 1, levels.Count * 98 / 100)];
             var result = new float[count];
             float gain = level < 0.001f ? 1f : Math.Min(Math.Max(TargetPeak / level, 0.5f), 30f);
-            for (int i = 0; i < count; i++) result[i] = Math.Max(-1f, Math.Min(1f, a[start + i] * gain));
+            for (int i = 0; i < count; i++) result[i] = Math.Max(-1f, Math.Min(1f, samples[start + i] * gain));
             return result;
         }
 
-        /// <summary>Where the phrase in a[from..length) should be cut, or -1 if it is not clearly time to.</summary>
-        public static int PhraseCut(float[] a, int length, int from)
+        /// <summary>Where the phrase in samples[from..length) should be cut, or -1 if it is not clearly time to.</summary>
+        public static int PhraseCut(float[] samples, int length, int from)
         {
             const int frame = 320, tail = SampleRate * 3 / 10;
             int spoken = length - from;
@@ -117,14 +117,14 @@ namespace MyanBoardVoice
             int last = length - tail;
             if (last - first < frame) return -1;
             double energy = 0;
-            for (int i = from; i < length; i++) energy += a[i] * a[i];
+            for (int i = from; i < length; i++) energy += samples[i] * samples[i];
             double mean = energy / spoken;
             int best = first;
             double quietest = double.MaxValue;
             for (int offset = first; offset + frame <= last; offset += frame)
             {
                 double sum = 0;
-                for (int i = offset; i < offset + frame; i++) sum += a[i] * a[i];
+                for (int i = offset; i < offset + frame; i++) sum += samples[i] * samples[i];
                 sum /= frame;
                 // "<=" favours the later frame when quiet frames tie.
                 if (sum <= quietest) { quietest = sum; best = offset; }
